@@ -4,9 +4,16 @@ using Microsoft.Phone.Info;
 using System;
 using System.Windows.Threading;
 using Microsoft.Devices;
+using BTPairingStatus = Switch.Native.BTPairingStatus;
 
 namespace Switch
 {
+    public enum BTStatus
+    {
+        Disabled = 0,
+        Enabled = 1
+    }
+
     /// <summary>
     /// Polls the Bluetooth and pairing state on a background worker and reports the result once
     /// through PairingStatusQueryComplete.

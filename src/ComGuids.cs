@@ -65,5 +65,11 @@ namespace Switch
 
         [PreserveSig]
         int ActivePCESDPRecord();
+
+        [PreserveSig]
+        int ActiveA2DPSDPRecord(out ulong recordHandle);
+
+        [PreserveSig]
+        int RemoveA2DPSDPRecord(ulong recordHandle);
     }
 }

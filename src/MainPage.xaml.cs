@@ -15,10 +15,6 @@ using System.Globalization;
 using Microsoft.Devices;
 using System.Linq;
 
-using PbapCs;
-using PBAP = MobileServiceAppUtils.Pbap;
-using Native = MobileServiceAppUtils.NativeAppUtils;
-
 using ContactsTransfer;
 using SwitchUtils;
 
@@ -745,21 +741,21 @@ namespace Switch
         {
             switch (importStatus)
             {
-                case PBAP.ErrorStatus.RequestAborted:
+                case PBAP.ErrorStatus.CANCELLED:
                     if (mWaitingForCancelToComplete)
                     {
                         JumpBacktoScreen3();
                     }
                     break;
-                case PBAP.ErrorStatus.ResponseObexChallenged:
+                case PBAP.ErrorStatus.PASSCODE_REQUIRED:
                     ShowObexPinQuery();
                     break;
-                case PBAP.ErrorStatus.VCardExportFailed:
+                case PBAP.ErrorStatus.EMPTY_VCARD:
                     UpdateScreen(Screens.scr19);
                     break;
-                case PBAP.ErrorStatus.Success:
+                case PBAP.ErrorStatus.SUCCESS:
                 // Many unsupported vCards still count as a finished transfer.
-                case PBAP.ErrorStatus.NumerousUnsupportedVCards: 
+                case PBAP.ErrorStatus.MALFORMED_VCARD: 
                     UpdateScreen(Screens.scr13);
                     break;
                 default:
@@ -773,16 +769,16 @@ namespace Switch
             // we need get vCardcount for progress bar, error handling will user cancel or obex challenge
             switch (importStatus)
             {
-                case PBAP.ErrorStatus.RequestAborted:
+                case PBAP.ErrorStatus.CANCELLED:
                     if (mWaitingForCancelToComplete)
                     {
                         JumpBacktoScreen3();
                     }
                     break;
-                case PBAP.ErrorStatus.ResponseObexChallenged:
+                case PBAP.ErrorStatus.PASSCODE_REQUIRED:
                     ShowObexPinQuery();
                     break;
-                case PBAP.ErrorStatus.Success:
+                case PBAP.ErrorStatus.SUCCESS:
                     // A count of zero shows "no contacts". gotVcardCount is still set, so a later
                     // passcode retry goes to the pull.
                     if (pbapClient.VCardTotal() > 0)

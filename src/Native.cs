@@ -28,10 +28,12 @@ namespace Switch
     {
         public enum BTPairingStatus
         {
+            Unpaired = 0,
             PairingStarted = 1,
             PairingOngoing,
             PairingCompleted,
-            PairingFailed
+            PairingFailed,
+            Paired = PairingCompleted
         }
 
         /// <summary>

@@ -73,6 +73,15 @@ namespace Switch
                             System.Threading.Thread.Sleep(5000);
                             readAllVcardsToList();
                             selectVCardsForCurrentSession();
+                            // A count reports the selection's size; a pull imports the selected cards.
+                            if (option == PbapApiOption.GetVcardCount)
+                            {
+                                mVCardTotal = numberOfContactsInPhoneBookForCurrentSession;
+                            }
+                            else
+                            {
+                                mVCardsFound.ForEach(ParserEventVCardFound);
+                            }
                         }
                         // A pull that did not fail is downgraded when imported plus failed, plus
                         // one if any empty card was seen, falls short of the total. Example: total

@@ -11,7 +11,7 @@ using System.Windows.Resources;
 using System.IO.IsolatedStorage;
 using System.Text;
 using System.Globalization;
-using SwitchLocalization.Resources;
+using Switch.Resources;
 
 namespace Switch
 {
@@ -749,10 +749,10 @@ namespace Switch
         {
             switch (importStatus)
             {
-                case PBAP.ErrorStatus.ES_SUCCESS:
+                case PBAP.ErrorStatus.SUCCESS:
                     UpdateScreen(Screens.scr13);
                     break;
-                case PBAP.ErrorStatus.ES_ABORTED:
+                case PBAP.ErrorStatus.CANCELLED:
                     // An abort is acted on only after a user-confirmed cancel. An abort from
                     // leaving the page, or from Back on the connecting screen, is ignored.
                     if (mWaitingForCancelToComplete)
@@ -760,15 +760,15 @@ namespace Switch
                         JumpBacktoScreen3();
                     }
                     break;
-                case PBAP.ErrorStatus.ES_NO_CONTACTS:
+                case PBAP.ErrorStatus.NO_CONTACTS:
                     // "No contacts" after the pull started is treated as a finished transfer. It
                     // shows the current value as the transferred count.
                     UpdateScreen(Screens.scr13);
                     break;
-                case PBAP.ErrorStatus.ES_PASSCODE_REQUIRED:
+                case PBAP.ErrorStatus.PASSCODE_REQUIRED:
                     ShowObexPinQuery();
                     break;
-                case PBAP.ErrorStatus.ES_VCARD_NO_DATA:
+                case PBAP.ErrorStatus.EMPTY_VCARD:
                     UpdateScreen(Screens.scr19);
                     break;
                 default:
@@ -781,7 +781,7 @@ namespace Switch
         {
             switch (importStatus)
             {
-                case PBAP.ErrorStatus.ES_SUCCESS:
+                case PBAP.ErrorStatus.SUCCESS:
                     // A successful reply with zero cards goes to the no-contacts prompt rather
                     // than the ready screen. The count is still marked as received, so a passcode
                     // retry will pull rather than recount.
@@ -804,13 +804,13 @@ namespace Switch
                     }
                     gotVcardCount = true;
                     break;
-                case PBAP.ErrorStatus.ES_ABORTED:
+                case PBAP.ErrorStatus.CANCELLED:
                     if (mWaitingForCancelToComplete)
                     {
                         JumpBacktoScreen3();
                     }
                     break;
-                case PBAP.ErrorStatus.ES_PASSCODE_REQUIRED:
+                case PBAP.ErrorStatus.PASSCODE_REQUIRED:
                     // When a passcode is needed during counting, the user is sent to try again
                     // rather than shown the passcode query; only the pull asks for it.
                     UpdateScreen(Screens.scr16);

@@ -147,6 +147,15 @@ namespace Switch.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Finished.
+        /// </summary>
+        public static string text_switch_finished_title {
+            get {
+                return ResourceManager.GetString("text_switch_finished_title", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to found.
         /// </summary>
         public static string text_switch_found {
@@ -228,6 +237,24 @@ namespace Switch.Resources {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Preparing.
+        /// </summary>
+        public static string text_switch_preparing_title {
+            get {
+                return ResourceManager.GetString("text_switch_preparing_title", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Ready.
+        /// </summary>
+        public static string text_switch_ready_title {
+            get {
+                return ResourceManager.GetString("text_switch_ready_title", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Saving.
         /// </summary>
         public static string text_switch_saving {
@@ -287,6 +314,15 @@ namespace Switch.Resources {
         public static string text_switch_transferring {
             get {
                 return ResourceManager.GetString("text_switch_transferring", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Backing up.
+        /// </summary>
+        public static string text_switch_transferring_title {
+            get {
+                return ResourceManager.GetString("text_switch_transferring_title", resourceCulture);
             }
         }
         

@@ -1,0 +1,139 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
+using System.Windows;
+using Microsoft.Phone.UserData;
+using PBAP;
+using Stubs;
+using Switch;
+using Xunit;
+
+namespace SwitchApp.Tests
+{
+    /// <summary>The PBAP client as the pages call it, and the rules the transfer rests on.</summary>
+    public class PbapTests : PhoneTest
+    {
+        private ErrorStatus Count(string address, out int total)
+        {
+            PbapClient client;
+            ErrorStatus status = RunClient(c => c.GetNumberOfContacts(address), out client);
+            total = client.VCardTotal();
+            return status;
+        }
+
+        private ErrorStatus Pull(string address, int total)
+        {
+            PbapClient client;
+            return RunClient(c => c.StartPhonebookPull(address, total), out client);
+        }
+
+        [Fact]
+        public void J13_OnTheEmulator_SampleCardsAreCountedAndImported()
+        {
+            Launch(true);
+            int total;
+            Assert.Equal(ErrorStatus.SUCCESS, Count("", out total));
+            Assert.InRange(total, 56, 106);
+            Assert.Contains(Pull("", total), new[] { ErrorStatus.SUCCESS, ErrorStatus.PARTIAL_IMPORT });
+            string samples;
+            using (var reader = new StreamReader(typeof(App).Assembly.GetManifestResourceStream("vcards.txt")))
+            {
+                samples = reader.ReadToEnd();
+            }
+            Assert.InRange(Phone.ContactDatabase.Count, 56, 106);
+            Assert.All(Phone.ContactDatabase, c => Assert.Contains("FN:" + c.DisplayName + "\r\n", samples));
+        }
+
+        [Fact]
+        public async Task J14_SdpQueries_ReportThroughTheirEvents()
+        {
+            OldPhone nokia = OldPhone("Nokia");
+            nokia.OffersPbap = false;
+            nokia.Provider = "Symbian";
+            Launch(false, nokia);
+            Phone.Radio.Paired = nokia;
+            var service = new TaskCompletionSource<bool>();
+            var provider = new TaskCompletionSource<bool>();
+            Phone.Post(() =>
+            {
+                var sdp = new SDPParserWrapper();
+                sdp.ServiceQueryCompleted += supported => service.SetResult(supported);
+                sdp.ProviderQueryCompleted += found => provider.SetResult(found);
+                sdp.StartServiceQuery();
+                sdp.StartQueryProvider();
+            });
+            // On a device the service query reports support whatever the phone says; providers match only on the emulator.
+            Assert.True(await service.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.False(await provider.Task.WaitAsync(TimeSpan.FromSeconds(10)));
+        }
+
+        [Fact]
+        public void Count_HandlesNotFound_ABadAddress_AndTheChallenge()
+        {
+            var noPhonebook = new OldPhone("Old", "00:00:00:00:00:01");
+            OldPhone locked = OldPhone("Nokia", Cards(4));
+            locked.Passcode = "1234";
+            Launch(false, noPhonebook, locked);
+            int total;
+            Assert.Equal(ErrorStatus.NO_CONTACTS, Count("00:00:00:00:00:01", out total));
+            Assert.Equal(ErrorStatus.FAIL, Count("Nokia", out total));
+            Assert.Equal(ErrorStatus.PASSCODE_REQUIRED, Count(Address, out total));
+            Phone.Post(() => Application.Current.Resources[GlobalData.ObexPassCode] = "0000");
+            Assert.Equal(ErrorStatus.PASSCODE_REQUIRED, Count(Address, out total));
+            Phone.Post(() => Application.Current.Resources[GlobalData.ObexPassCode] = "1234");
+            Assert.Equal(ErrorStatus.SUCCESS, Count(Address, out total));
+            Assert.Equal(4, total);
+        }
+
+        [Fact]
+        public void Pull_AsksInChunksOf100_AndImportsEveryCard()
+        {
+            OldPhone nokia = OldPhone("Nokia", Cards(250));
+            Launch(false, nokia);
+            Assert.Equal(ErrorStatus.SUCCESS, Pull(Address, 250));
+            Assert.Equal(new[] { 0, 100, 200 }, nokia.PulledOffsets);
+            Assert.Equal(250, Phone.ContactDatabase.Count);
+        }
+
+        [Fact]
+        public void Pull_ThatFallsShortOfTheTotal_IsAPartialImport()
+        {
+            // One nameless card is forgiven; the second leaves the imports short of the total.
+            Launch(false, OldPhone("Nokia", Card("Anna", "Berg"), Nameless, Nameless, Card("Ben", "Cole")));
+            Assert.Equal(ErrorStatus.PARTIAL_IMPORT, Pull(Address, 4));
+        }
+
+        [Fact]
+        public void Parser_JoinsCardsAndCharactersSplitAcrossPackets()
+        {
+            var parser = new CPbapDataParser();
+            var found = new List<string>();
+            parser.VCardFound += found.Add;
+            string first = "BEGIN:VCARD\r\nN:Müller;Jürgen\r\nEND:VCARD", second = "BEGIN:VCARD\r\nN:Ek;Åsa\r\nEND:VCARD";
+            foreach (byte b in Encoding.UTF8.GetBytes("X-PREFIX\r\n" + first + "\r\n" + second + "\r\n"))
+            {
+                parser.ParseData(new[] { b });
+            }
+            Assert.Equal(new[] { first, second }, found);
+        }
+
+        [Fact]
+        public void Importer_DiscardsNamelessCards_FailsUnreadableOnes_AndSavesTheRest()
+        {
+            Launch(false);
+            var importer = new VCardImporter();
+            Assert.Equal(VCardImporter.ImportStatus.DISCARD, importer.ImportVCard("BEGIN:VCARD\r\nN:;;;;\r\nFN:Nobody\r\nEND:VCARD"));
+            Assert.Equal(VCardImporter.ImportStatus.FAIL, importer.ImportVCard("BEGIN:VCARD\r\nN;Berg\r\nEND:VCARD"));
+            Assert.Equal(VCardImporter.ImportStatus.FAIL, importer.ImportVCard("N:Berg;Anna\r\nEND:VCARD"));
+            Assert.Equal(VCardImporter.ImportStatus.SUCCESS,
+                importer.ImportVCard("BEGIN:VCARD\r\nVERSION:3.0\r\nN:Berg;An\r\n na\r\nitem1.TEL;TYPE=CELL:+111\r\nEMAIL:anna@example.com\r\nEND:VCARD"));
+            Contact contact = Phone.ContactDatabase.Single();
+            Assert.Equal("Anna Berg", contact.DisplayName);
+            Assert.Equal(new[] { "+111" }, contact.PhoneNumbers);
+            Assert.Equal(new[] { "anna@example.com" }, contact.EmailAddresses);
+        }
+    }
+}
