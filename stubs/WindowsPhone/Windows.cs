@@ -130,11 +130,6 @@ namespace System.Windows.Controls
 
     public class StackPanel : Panel { }
 
-    public class Control : FrameworkElement
-    {
-        public double FontSize { get; set; }
-    }
-
     public class TextBlock : FrameworkElement, IAddChild
     {
         private string text = "";
@@ -151,7 +146,7 @@ namespace System.Windows.Controls
         void IAddChild.AddChild(object child) { Inlines.Add((Run)child); }
     }
 
-    public class Button : Control
+    public class Button : FrameworkElement
     {
         public object Content { get; set; }
         public event RoutedEventHandler Click;
@@ -163,13 +158,13 @@ namespace System.Windows.Controls
         }
     }
 
-    public class PasswordBox : Control
+    public class PasswordBox : FrameworkElement
     {
         public string Password { get; set; } = "";
     }
 
     /// <summary>Value stays within Minimum..Maximum, as the real range control coerces it.</summary>
-    public class ProgressBar : Control
+    public class ProgressBar : FrameworkElement
     {
         private double minimum, maximum = 100, value;
         public bool IsIndeterminate { get; set; }
@@ -223,11 +218,7 @@ namespace System.Windows.Navigation
         public Uri Uri { get; private set; }
     }
 
-    public class NavigationFailedEventArgs : EventArgs
-    {
-        public Exception Exception { get; set; }
-        public bool Handled { get; set; }
-    }
+    public class NavigationFailedEventArgs : EventArgs { }
 }
 
 namespace System.Windows.Threading
