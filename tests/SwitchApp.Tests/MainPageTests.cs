@@ -13,6 +13,15 @@ namespace SwitchApp.Tests
     /// <summary>The jobs, run on MainPage as the phone starts the app.</summary>
     public class MainPageTests : PhoneTest
     {
+        /// <summary>Launches with that phone in reach, pairs it, waits for its count and starts the transfer.</summary>
+        private void StartTransfer(OldPhone oldPhone)
+        {
+            Launch(false, oldPhone);
+            PairFromStart(oldPhone.Name);
+            Phone.WaitFor("BodyMessage2a: " + oldPhone.VCards.Count + " " + oldPhone.Name);
+            Phone.Tap("ContinueButton");
+        }
+
         [Fact]
         public void J1_StartShowsTheManifestVersion_AndBackOnScr03LeavesTheApp()
         {
@@ -79,10 +88,7 @@ namespace SwitchApp.Tests
         [Fact]
         public void J5_TransferImportsEachCard_AndDoneOpensThePeopleHub()
         {
-            Launch(false, OldPhone("Nokia", Card("Anna", "Berg", "+111"), Card("Ben", "Cole", "+222"), Card("Cleo", "Dahl", "+333")));
-            PairFromStart("Nokia");
-            Phone.WaitFor("BodyMessage2a: 3 Nokia");
-            Phone.Tap("ContinueButton");
+            StartTransfer(OldPhone("Nokia", Card("Anna", "Berg", "+111"), Card("Ben", "Cole", "+222"), Card("Cleo", "Dahl", "+333")));
             string screen = Phone.WaitFor(Scr13);
             Assert.Contains("ProgressBar2Percentage: 100", screen);
             Assert.Contains("ProgressBar2: 3 of 3", screen);
@@ -100,10 +106,7 @@ namespace SwitchApp.Tests
         public void J6_APhoneCopiedBefore_GivesScr15_AlsoAfterARestart()
         {
             OldPhone nokia = OldPhone("Nokia", Cards(2));
-            Launch(false, nokia);
-            PairFromStart("Nokia");
-            Phone.WaitFor("BodyMessage2a: 2 Nokia");
-            Phone.Tap("ContinueButton");
+            StartTransfer(nokia);
             Phone.WaitFor(Scr13);
             Phone.Back();
             Phone.WaitFor(Scr03);
@@ -148,10 +151,7 @@ namespace SwitchApp.Tests
         [Fact]
         public void J8_ANamelessCard_GivesScr19_AndTheTotalDropsByOne()
         {
-            Launch(false, OldPhone("Nokia", Card("Anna", "Berg"), Nameless, Card("Ben", "Cole")));
-            PairFromStart("Nokia");
-            Phone.WaitFor("BodyMessage2a: 3 Nokia");
-            Phone.Tap("ContinueButton");
+            StartTransfer(OldPhone("Nokia", Card("Anna", "Berg"), Nameless, Card("Ben", "Cole")));
             Answer(L10n.text_switch_empty_vcard, MessageBoxResult.OK);
             Assert.Contains("ProgressBar2: 2 of 2", Phone.WaitFor(Scr13));
         }
@@ -160,10 +160,7 @@ namespace SwitchApp.Tests
         public void J9_MalformedCards_CountAsFailed_AndTheTransferFinishes()
         {
             string broken = "BEGIN:VCARD\r\nVERSION:2.1\r\nN;Broken\r\nEND:VCARD\r\n";
-            Launch(false, OldPhone("Nokia", Card("Anna", "Berg"), broken, Card("Ben", "Cole")));
-            PairFromStart("Nokia");
-            Phone.WaitFor("BodyMessage2a: 3 Nokia");
-            Phone.Tap("ContinueButton");
+            StartTransfer(OldPhone("Nokia", Card("Anna", "Berg"), broken, Card("Ben", "Cole")));
             Assert.Contains("ProgressBar2: 2 of 3", Phone.WaitFor(Scr13));
             Assert.Equal(2, Phone.ContactDatabase.Count);
         }
@@ -173,10 +170,7 @@ namespace SwitchApp.Tests
         {
             OldPhone nokia = OldPhone("Nokia", Cards(5));
             nokia.DropAfter = 2;
-            Launch(false, nokia);
-            PairFromStart("Nokia");
-            Phone.WaitFor("BodyMessage2a: 5 Nokia");
-            Phone.Tap("ContinueButton");
+            StartTransfer(nokia);
             Answer(L10n.text_switch_connection_lost, MessageBoxResult.OK);
             Phone.WaitFor(Scr03);
         }
@@ -186,10 +180,7 @@ namespace SwitchApp.Tests
         {
             OldPhone nokia = OldPhone("Nokia", Cards(30));
             nokia.MillisecondsPerVCard = 100;
-            Launch(false, nokia);
-            PairFromStart("Nokia");
-            Phone.WaitFor("BodyMessage2a: 30 Nokia");
-            Phone.Tap("ContinueButton");
+            StartTransfer(nokia);
             Phone.WaitFor(Scr12);
             Phone.Tap("CancelButton");
             Answer(L10n.text_switch_stop_transfer, MessageBoxResult.Cancel);
