@@ -73,12 +73,9 @@ namespace Switch
                             System.Threading.Thread.Sleep(5000);
                             readAllVcardsToList();
                             selectVCardsForCurrentSession();
-                            // A count reports the selection's size; a pull imports the selected cards.
-                            if (option == PbapApiOption.GetVcardCount)
-                            {
-                                mVCardTotal = numberOfContactsInPhoneBookForCurrentSession;
-                            }
-                            else
+                            // The selection's size is the run's total; a pull imports the selected cards.
+                            mVCardTotal = numberOfContactsInPhoneBookForCurrentSession;
+                            if (option != PbapApiOption.GetVcardCount)
                             {
                                 mVCardsFound.ForEach(ParserEventVCardFound);
                             }

@@ -37,13 +37,16 @@ namespace SwitchApp.Tests
             int total;
             Assert.Equal(ErrorStatus.SUCCESS, Count("", out total));
             Assert.InRange(total, 56, 106);
-            Assert.Contains(Pull("", total), new[] { ErrorStatus.SUCCESS, ErrorStatus.PARTIAL_IMPORT });
+            PbapClient pull;
+            Assert.Equal(ErrorStatus.SUCCESS, RunClient(c => c.StartPhonebookPull("", total), out pull));
+            Assert.InRange(pull.VCardTotal(), 56, 106);
+            Assert.Equal(pull.VCardTotal(), pull.VCardCount());
             string samples;
             using (var reader = new StreamReader(typeof(App).Assembly.GetManifestResourceStream("vcards.txt")))
             {
                 samples = reader.ReadToEnd();
             }
-            Assert.InRange(Phone.ContactDatabase.Count, 56, 106);
+            Assert.Equal(pull.VCardTotal(), Phone.ContactDatabase.Count);
             Assert.All(Phone.ContactDatabase, c => Assert.Contains("FN:" + c.DisplayName + "\r\n", samples));
         }
 
