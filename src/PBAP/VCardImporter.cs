@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
+using System.Text;
 using Microsoft.Phone.UserData;
 
 namespace PBAP
@@ -17,8 +19,8 @@ namespace PBAP
         }
 
         /// <summary>
-        /// FAIL when the text is no vCard or has a line without a value; DISCARD when it has neither a first nor
-        /// a last name; else the contact is saved.
+        /// FAIL when the text is no vCard, has a line without a value or names an unknown charset; DISCARD when
+        /// it has neither a first nor a last name; else the contact is saved.
         /// </summary>
         public ImportStatus ImportVCard(string vCard)
         {
@@ -32,17 +34,36 @@ namespace PBAP
             }
             Contact contact = new Contact();
             string[] name = { "", "" };
-            foreach (string line in lines.Skip(1).Take(lines.Length - 2))
+            string[] body = lines.Skip(1).Take(lines.Length - 2).ToArray();
+            for (int i = 0; i < body.Length; i++)
             {
+                string line = body[i];
                 int colon = line.IndexOf(':');
                 if (colon <= 0)
                 {
                     return ImportStatus.FAIL;
                 }
                 // "item1.TEL;TYPE=CELL" is the property TEL.
-                string property = line.Substring(0, colon).Split(';')[0];
-                property = property.Substring(property.LastIndexOf('.') + 1).ToUpperInvariant();
+                string[] parameters = line.Substring(0, colon).ToUpperInvariant().Split(';');
+                string property = parameters[0].Substring(parameters[0].LastIndexOf('.') + 1);
                 string value = line.Substring(colon + 1).Trim();
+                if (parameters.Contains("QUOTED-PRINTABLE") || parameters.Contains("ENCODING=QUOTED-PRINTABLE"))
+                {
+                    // A value that ends in "=" goes on in the next line (a soft line break).
+                    while (value.EndsWith("=") && i + 1 < body.Length)
+                    {
+                        value = value.Substring(0, value.Length - 1) + body[++i];
+                    }
+                    string charset = parameters.FirstOrDefault(p => p.StartsWith("CHARSET="));
+                    try
+                    {
+                        value = DecodeQuotedPrintable(value, charset == null ? "UTF-8" : charset.Substring(8)).Trim();
+                    }
+                    catch (ArgumentException)
+                    {
+                        return ImportStatus.FAIL;
+                    }
+                }
                 if (property == "N")
                 {
                     name = (value + ";").Split(';');
@@ -72,6 +93,27 @@ namespace PBAP
             }
             new Contacts().Save(contact);
             return ImportStatus.SUCCESS;
+        }
+
+        /// <summary>
+        /// Turns each "=XX" of a quoted-printable value into the byte XX and reads the bytes in the charset.
+        /// </summary>
+        private static string DecodeQuotedPrintable(string value, string charset)
+        {
+            List<byte> bytes = new List<byte>();
+            for (int i = 0; i < value.Length; i++)
+            {
+                if (value[i] == '=' && i + 2 < value.Length && Uri.IsHexDigit(value[i + 1]) && Uri.IsHexDigit(value[i + 2]))
+                {
+                    bytes.Add(Convert.ToByte(value.Substring(i + 1, 2), 16));
+                    i += 2;
+                }
+                else
+                {
+                    bytes.Add((byte)value[i]);
+                }
+            }
+            return Encoding.GetEncoding(charset).GetString(bytes.ToArray());
         }
     }
 }

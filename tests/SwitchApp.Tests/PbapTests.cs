@@ -124,7 +124,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void Importer_DiscardsNamelessCards_FailsUnreadableOnes_AndSavesTheRest()
+        public void Importer_DiscardsNamelessCards_FailsUnreadableOnes_AndSavesTheRest_DecodingQuotedPrintable()
         {
             Launch(false);
             var importer = new VCardImporter();
@@ -133,10 +133,14 @@ namespace SwitchApp.Tests
             Assert.Equal(VCardImporter.ImportStatus.FAIL, importer.ImportVCard("N:Berg;Anna\r\nEND:VCARD"));
             Assert.Equal(VCardImporter.ImportStatus.SUCCESS,
                 importer.ImportVCard("BEGIN:VCARD\r\nVERSION:3.0\r\nN:Berg;An\r\n na\r\nitem1.TEL;TYPE=CELL:+111\r\nEMAIL:anna@example.com\r\nEND:VCARD"));
-            Contact contact = Phone.ContactDatabase.Single();
+            Assert.Equal(VCardImporter.ImportStatus.SUCCESS, importer.ImportVCard("BEGIN:VCARD\r\nVERSION:2.1\r\n" +
+                "N;CHARSET=UTF-8;ENCODING=QUOTED-PRINTABLE:M=C3=BCller;J=C3=BCr=\r\ngen;;;\r\nFN;QUOTED-PRINTABLE;CHARSET=ISO-8859-1:J=FCrgen M=FCller\r\nEND:VCARD"));
+            Contact contact = Phone.ContactDatabase[0];
             Assert.Equal("Anna Berg", contact.DisplayName);
             Assert.Equal(new[] { "+111" }, contact.PhoneNumbers);
             Assert.Equal(new[] { "anna@example.com" }, contact.EmailAddresses);
+            Assert.Equal(new[] { "Jürgen", "Müller", "Jürgen Müller" },
+                new[] { Phone.ContactDatabase[1].FirstName, Phone.ContactDatabase[1].LastName, Phone.ContactDatabase[1].DisplayName });
         }
     }
 }
