@@ -400,7 +400,7 @@ namespace Switch
 
                 case Screens.scr10: 
                     // Back on the waiting screen goes straight to the start screen. The flag is
-                    // cleared so a late RequestAborted does not trigger a second jump.
+                    // cleared so a late CANCELLED does not trigger a second jump.
                     mWaitingForCancelToComplete = false;
                     if ((pbapClient != null) && (pbapClient.IsBusy()))
                     {
@@ -465,7 +465,7 @@ namespace Switch
                         pbapClient.Abort();
                         UpdateScreen(Screens.scr10);
                         // This flag is set only when the user confirms the stop. Only then does
-                        // the RequestAborted callback send the user back to the start screen.
+                        // the CANCELLED callback send the user back to the start screen.
                         mWaitingForCancelToComplete = true;
                     }
                     else

@@ -38,7 +38,10 @@ namespace SwitchUtils
         {
             Passcode = mPasscodeBox.Password;
             mPopup.IsOpen = false;
-            PasscodeUpdate?.Invoke(this, e);
+            if (PasscodeUpdate != null)
+            {
+                PasscodeUpdate(this, e);
+            }
         }
     }
 }

@@ -35,7 +35,10 @@ namespace PBAP
                 end += kEnd.Length;
                 string vCard = mBuffer.Substring(begin, end - begin);
                 mBuffer = mBuffer.Substring(end);
-                VCardFound?.Invoke(vCard);
+                if (VCardFound != null)
+                {
+                    VCardFound(vCard);
+                }
             }
         }
     }

@@ -193,7 +193,10 @@ namespace PBAP
             {
                 return ErrorStatus.FAIL;
             }
-            mPbapVcardCountFound?.Invoke(size[0] << 8 | size[1]);
+            if (mPbapVcardCountFound != null)
+            {
+                mPbapVcardCountFound(size[0] << 8 | size[1]);
+            }
             return ErrorStatus.SUCCESS;
         }
 

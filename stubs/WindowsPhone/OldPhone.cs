@@ -16,7 +16,7 @@ namespace Stubs
     public sealed class OldPhone : IDisposable
     {
         /// <summary>The PBAP server's service class, 0x112F.</summary>
-        public static readonly Guid PhonebookServer = new Guid("0000112f-0000-1000-8000-00805f9b34fb");
+        private static readonly Guid PhonebookServer = new Guid("0000112f-0000-1000-8000-00805f9b34fb");
         private static readonly byte[] PbapTarget = new Guid("796135f0-f0c5-11d8-0966-0800200c9a66").ToByteArray(true);
         private TcpListener listener;
 

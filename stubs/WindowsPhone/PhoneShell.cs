@@ -84,7 +84,7 @@ namespace Microsoft.Phone.Controls
 
 namespace Microsoft.Phone.Shell
 {
-    public enum IdleDetectionMode { Enabled, Disabled }
+    public enum IdleDetectionMode { Disabled = 1 }
 
     public class LaunchingEventArgs : EventArgs { }
 
@@ -115,7 +115,7 @@ namespace Microsoft.Phone.Shell
 
 namespace Microsoft.Phone.Tasks
 {
-    public enum ConnectionSettingsType { WiFi, Bluetooth, Cellular, AirplaneMode }
+    public enum ConnectionSettingsType { Bluetooth = 1 }
 
     /// <summary>Leaves the app for the settings screen; Back there returns to the app.</summary>
     public class ConnectionSettingsTask

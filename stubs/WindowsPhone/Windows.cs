@@ -15,15 +15,15 @@ namespace System.Windows
 
     public enum MessageBoxButton { OK, OKCancel }
 
-    public enum MessageBoxResult { None = 0, OK = 1, Cancel = 2 }
+    public enum MessageBoxResult { OK = 1, Cancel = 2 }
 
     public struct Thickness
     {
-        public double Left, Top, Right, Bottom;
+        public double Left, Top;
 
         public Thickness(double left, double top, double right, double bottom)
         {
-            Left = left; Top = top; Right = right; Bottom = bottom;
+            Left = left; Top = top;
         }
     }
 
@@ -33,12 +33,10 @@ namespace System.Windows
 
     public class ApplicationUnhandledExceptionEventArgs : EventArgs
     {
-        public ApplicationUnhandledExceptionEventArgs(Exception ex) { ExceptionObject = ex; }
-        public Exception ExceptionObject { get; private set; }
         public bool Handled { get; set; }
     }
 
-    /// <summary>Elements that take XAML content (children, inlines, page content, popup child).</summary>
+    /// <summary>Elements that take XAML content (children, inlines, page content).</summary>
     internal interface IAddChild
     {
         void AddChild(object child);
@@ -89,7 +87,7 @@ namespace System.Windows
 
         internal bool RaiseUnhandledException(Exception ex)
         {
-            var args = new ApplicationUnhandledExceptionEventArgs(ex);
+            var args = new ApplicationUnhandledExceptionEventArgs();
             UnhandledException?.Invoke(this, args);
             return args.Handled;
         }
@@ -176,7 +174,7 @@ namespace System.Windows.Controls
 
 namespace System.Windows.Controls.Primitives
 {
-    public class Popup : FrameworkElement, IAddChild
+    public class Popup : FrameworkElement
     {
         private bool isOpen;
         public UIElement Child { get; set; }
@@ -192,8 +190,6 @@ namespace System.Windows.Controls.Primitives
                 if (value) Stubs.Phone.Current.Popups.Add(this);
             }
         }
-
-        void IAddChild.AddChild(object child) { Child = (UIElement)child; }
     }
 }
 

@@ -14,7 +14,7 @@ namespace System.Windows
         private const string Presentation = "http://schemas.microsoft.com/winfx/2006/xaml/presentation";
         private const string Xaml = "http://schemas.microsoft.com/winfx/2006/xaml";
         private static readonly string[] PresentationNamespaces =
-            { "System.Windows.Controls", "System.Windows.Controls.Primitives", "System.Windows.Documents", "System.Windows" };
+            { "System.Windows.Controls", "System.Windows.Documents" };
 
         private readonly object component;
 
@@ -117,13 +117,11 @@ namespace System.Windows
 
         private static object Convert(string value, Type type)
         {
-            if (type.IsEnum) return Enum.Parse(type, value);
             if (type == typeof(Thickness))
             {
                 double[] v = value.Split(',').Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray();
-                return v.Length == 1 ? new Thickness(v[0], v[0], v[0], v[0]) : new Thickness(v[0], v[1], v[2], v[3]);
+                return new Thickness(v[0], v[1], v[2], v[3]);
             }
-            if (type == typeof(object)) return value;
             return System.Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
         }
     }

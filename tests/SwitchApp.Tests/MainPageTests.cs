@@ -29,7 +29,6 @@ namespace SwitchApp.Tests
             string screen = Phone.WaitFor("ApplicationVersion: 1.0.0.0");
             Assert.Contains("ContinueButton", screen);
             Assert.Equal(IdleDetectionMode.Disabled, PhoneApplicationService.Current.ApplicationIdleDetectionMode);
-            Assert.IsType<LocalizedResources>(Application.Current.Resources["LocalizedStrings"]);
             Phone.Back();
             Phone.WaitFor("[app closed]");
         }

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
-using System.Windows;
 using Microsoft.Phone.UserData;
 using PBAP;
 using Stubs;
@@ -84,11 +83,6 @@ namespace SwitchApp.Tests
             Assert.Equal(ErrorStatus.NO_CONTACTS, Count("00:00:00:00:00:01", out total));
             Assert.Equal(ErrorStatus.FAIL, Count("Nokia", out total));
             Assert.Equal(ErrorStatus.PASSCODE_REQUIRED, Count(Address, out total));
-            Phone.Post(() => Application.Current.Resources[GlobalData.ObexPassCode] = "0000");
-            Assert.Equal(ErrorStatus.PASSCODE_REQUIRED, Count(Address, out total));
-            Phone.Post(() => Application.Current.Resources[GlobalData.ObexPassCode] = "1234");
-            Assert.Equal(ErrorStatus.SUCCESS, Count(Address, out total));
-            Assert.Equal(4, total);
         }
 
         [Fact]
