@@ -75,6 +75,7 @@ namespace Switch
             // we just wait for some some time and assume pairing has been completed:
             if (Microsoft.Devices.Environment.DeviceType == DeviceType.Device)
             {
+                pairingTimer.Tick -= PairingTimer_Tick;
                 pairingTimer.Tick += PairingTimer_Tick;
                 // TimeSpan(hours, minutes, seconds): SOME_TIME is taken as seconds.
                 pairingTimer.Interval = new System.TimeSpan(0, 0, SOME_TIME);
@@ -122,7 +123,14 @@ namespace Switch
                 if (Native.IsNativeEnvironment())
                 {
                     Native.Instance().GetBTStatus(out btStatus);
-                    Native.Instance().GetBTPairingStatus(out pairingStatus);
+                    // The read replaces only the status seen before it, so a Paired that the timer
+                    // sets meanwhile stays.
+                    int seenStatus = pairingStatus, nativeStatus;
+                    Native.Instance().GetBTPairingStatus(out nativeStatus);
+                    if (seenStatus != (int)BTPairingStatus.Paired)
+                    {
+                        Interlocked.CompareExchange(ref pairingStatus, nativeStatus, seenStatus);
+                    }
                 }
                 else
                 {

@@ -286,10 +286,10 @@ namespace Switch
         {
             // The scr10 marker is kept in both the page State and isolated storage. This lets the
             // app resume at the pairing screen whether it comes back from the Bluetooth settings
-            // page with its page state or from a fresh launch. Both Add calls throw if the key is
-            // already there, so OnNavigatedTo must have removed it first.
-            State.Add(screenKey, Screens.scr10);
-            IsolatedStorageSettings.ApplicationSettings.Add(screenKey, Screens.scr10);
+            // page with its page state or from a fresh launch. A second tap before the settings
+            // page opens sets the same marker again.
+            State[screenKey] = Screens.scr10;
+            IsolatedStorageSettings.ApplicationSettings[screenKey] = Screens.scr10;
 
             if (Microsoft.Devices.Environment.DeviceType != DeviceType.Emulator)
             {

@@ -102,7 +102,7 @@ namespace Switch
         }
 
         /// <summary>
-        /// Completion is reported once per subscription: the handler list is cleared after the
+        /// Completion is reported once per subscription: the handler list is cleared before the
         /// call, so callers must subscribe again before each operation, count runs included.
         /// </summary>
         private void WorkerEventComplete(object sender, RunWorkerCompletedEventArgs e)
@@ -113,7 +113,8 @@ namespace Switch
                 ErrorStatus status = ErrorStatus.CANCELLED;
                 // Cancellation wins over any result the worker stored. Otherwise the worker's
                 // ErrorStatus is reported, with SUCCESS kept if reading the result throws
-                // InvalidOperationException.
+                // InvalidOperationException, and CURRENTLY_BUSY, as the worker reports its own
+                // exceptions, if the worker threw.
                 if (!e.Cancelled)
                 {
                     status = ErrorStatus.SUCCESS ;
@@ -125,9 +126,13 @@ namespace Switch
                     {
                         //keep status
                     }
+                    catch (System.Reflection.TargetInvocationException)
+                    {
+                        status = ErrorStatus.CURRENTLY_BUSY;
+                    }
                 }
-                response(status);
                 PbapPullPhonebookComplete = null;
+                response(status);
             }
         }
         #endregion

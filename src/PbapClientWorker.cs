@@ -106,8 +106,10 @@ namespace Switch
             }
             catch (System.Exception)
             {            
-                // Any exception during the run is reported as CURRENTLY_BUSY.
+                // Any exception during the run is reported as CURRENTLY_BUSY, and a link left
+                // open is closed.
                 e.Result = ErrorStatus.CURRENTLY_BUSY;
+                mClientApi.Disconnect();
             }
 
             // Set after Result; when cancelled, the client reports CANCELLED whatever Result
@@ -244,7 +246,7 @@ namespace Switch
             Stream resourceStream = sr.Stream;
             // Get a StreamReader object that reads the resource file from the specified
             // embedded stream.
-            StreamReader resourceStreamReader = new StreamReader(resourceStream);
+            using StreamReader resourceStreamReader = new StreamReader(resourceStream);
 
             bool finishedReading = false;
             listOfVCards = new List<string>();
@@ -306,9 +308,9 @@ namespace Switch
             numberOfContactsInPhoneBookForCurrentSession = randomIntfromRandomSeed%95 > 50 ? randomIntfromRandomSeed%95 : randomIntfromRandomSeed%95+50;
             
             seed = DateTime.Now.Millisecond;
+            ram = new Random(seed);
             for(int i=0; i < numberOfContactsInPhoneBookForCurrentSession; i++)
             {
-                ram = new Random(seed);
                 randomIntfromRandomSeed = ram.Next();
                 // The index lies in 0..Count-2, so the last remaining card is never picked.
                 int randomIntBetween1and = (randomIntfromRandomSeed%(listOfVCards.Count-1));

@@ -267,9 +267,9 @@ namespace Switch
         private void LaunchBluetoothSettings()
         {
             // The value added here is what OnNavigatedTo checks on return to resume at the
-            // connecting screen and start the pairing query. Add throws if the key is already
-            // present, so every path that returns to this page has to remove it first.
-            IsolatedStorageSettings.ApplicationSettings.Add(bluetoothSettingsReturnScreenKey, Screens.scr10);
+            // connecting screen and start the pairing query. A second tap before the settings
+            // page opens sets the same value again.
+            IsolatedStorageSettings.ApplicationSettings[bluetoothSettingsReturnScreenKey] = Screens.scr10;
             IsolatedStorageSettings.ApplicationSettings.Save();
 
             if (Native.IsNativeEnvironment())

@@ -96,6 +96,27 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
+        public void Pull_StartedFromTheCountsCompletion_ReportsItsOwnCompletion()
+        {
+            Launch(false, OldPhone("Nokia", Cards(3)));
+            var pulled = new TaskCompletionSource<ErrorStatus>();
+            var client = new PbapClient();
+            Phone.Post(() =>
+            {
+                client.PbapPogressUpdate += progress => { };
+                client.PbapPullPhonebookComplete += counted =>
+                {
+                    client.PbapPullPhonebookComplete += pulled.SetResult;
+                    client.StartPhonebookPull(Address, client.VCardTotal());
+                };
+                client.GetNumberOfContacts(Address);
+            });
+            Assert.True(pulled.Task.Wait(10000));
+            Assert.Equal(ErrorStatus.SUCCESS, pulled.Task.Result);
+            Assert.Equal(3, Phone.ContactDatabase.Count);
+        }
+
+        [Fact]
         public void Pull_ThatFallsShortOfTheTotal_IsAPartialImport()
         {
             // One nameless card is forgiven; the second leaves the imports short of the total.

@@ -23,6 +23,12 @@ namespace SwitchApp.Tests
         protected const string Nameless = "BEGIN:VCARD\r\nVERSION:2.1\r\nN:;;;;\r\nTEL:+4930999\r\nEND:VCARD\r\n";
         private readonly string storage = Directory.CreateTempSubdirectory("SwitchApp.Tests").FullName;
 
+        /// <summary>A test blocks a pool thread while it waits; enough of them keep the timers' ticks on time.</summary>
+        static PhoneTest()
+        {
+            System.Threading.ThreadPool.SetMinThreads(16, 16);
+        }
+
         protected Phone Phone { get; private set; }
 
         protected void Launch(bool emulator, params OldPhone[] inReach)
