@@ -641,9 +641,9 @@ namespace Switch
         **/
         private void PairingStatusQueryComplete(int btstatus, bool paired)
         {
-            // Only status 1 together with paired counts as a connected device. Any other
+            // Only Enabled together with paired counts as a connected device. Any other
             // combination reports that there is no connection.
-            if ((btstatus == 1) && (paired == true))
+            if ((btstatus == (int)BTStatus.Enabled) && (paired == true))
             {
                 BodyMessage2aRun2.Text = GetConnectedDeviceName();
                 macAddress = GetConnectedDeviceBluetoothMACAddress();

@@ -85,14 +85,12 @@ namespace Switch
         public static bool InitializeNativeInterface()
         {
             bool rc = false;
-            // This GUID must match ComGuids.CLSID_SwitchNativeClass, or the registered class will
-            // not be the one CSwitchNativeClass asks for.
             uint hr = ComBridge.RegisterComDll(
                 "SwitchCom.dll",
-                new Guid("3B6F80B5-185D-4a35-AC0C-12ED417F1E9E"));
+                new Guid(ComGuids.CLSID_SwitchNativeClass));
             // Only S_OK (zero) counts as success. Any other HRESULT, including success codes other
             // than S_OK, leaves rc false.
-            if (hr == 0)
+            if (hr == S_OK)
             {
                 rc = true;
             }

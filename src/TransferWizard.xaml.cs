@@ -655,9 +655,9 @@ namespace Switch
 
         private void PairingStatusQueryComplete(int btstatus, bool paired)
         {
-            // A status of 1 together with paired is the only success case. Any other result falls
+            // Enabled together with paired is the only success case. Any other result falls
             // back to the no-connection prompt, but only while the connecting screen is showing.
-            if (btstatus == 1 && paired == true)
+            if (btstatus == (int)BTStatus.Enabled && paired == true)
             {
                 // Display device name.
                 if (currentCI.Name == "ru-RU")

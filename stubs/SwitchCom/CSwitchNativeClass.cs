@@ -53,7 +53,7 @@ namespace Switch
 
         public int GetBTStatus(out int BTStatus)
         {
-            BTStatus = Radio.Enabled ? 1 : 0;
+            BTStatus = (int)(Radio.Enabled ? Switch.BTStatus.Enabled : Switch.BTStatus.Disabled);
             return S_OK;
         }
 
