@@ -160,7 +160,7 @@ namespace Switch
             if ((PairingStatusQueryComplete != null) && !e.Cancelled)
             {
                 bool paired = (pairingStatus == (int)BTPairingStatus.Paired);
-                PairingStatusQueryComplete((int)btStatus, paired);
+                PairingStatusQueryComplete(btStatus, paired);
             }
         }
 

@@ -657,8 +657,7 @@ namespace Switch
                 // is cleared first so a later launch does not return to the pairing screen.
                 if (contactsTransferDb.IsKnownDevice(macAddress))
                 {
-                    IsolatedStorageSettings appSettings = IsolatedStorageSettings.ApplicationSettings;
-                    ClearStateInfo(appSettings);
+                    ClearStateInfo(IsolatedStorageSettings.ApplicationSettings);
 
                     UpdateScreen(Screens.scr15);
                 }
@@ -785,7 +784,7 @@ namespace Switch
                     {
                         // The count becomes the progress maximum and is also shown on the count
                         // screen.
-                        ProgressBar2.Maximum = (double)pbapClient.VCardTotal();
+                        ProgressBar2.Maximum = pbapClient.VCardTotal();
                         BodyMessage2aRun1.Text = ProgressBar2.Maximum.ToString();
                         UpdateScreen(Screens.scr11);
 

@@ -52,7 +52,7 @@ namespace Switch
         {
             // The Contacts object is created only for its constructor's effects and is then
             // dropped. Devices is set up before the native interface is first requested.
-            Contacts c = new Contacts();
+            new Contacts();
             Devices.Initialize();
             Native.Instance();
         }

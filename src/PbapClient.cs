@@ -98,7 +98,7 @@ namespace Switch
         private void WorkerEventVCardImportsProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
         {
             // ProgressPercentage carries the running number of imported vCards, not a percentage.
-            PbapPogressUpdate((double)e.ProgressPercentage);
+            PbapPogressUpdate(e.ProgressPercentage);
         }
 
         /// <summary>

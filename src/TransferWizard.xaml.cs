@@ -113,7 +113,6 @@ namespace Switch
                         PageTitle.Text = L10n.text_switch_preparing_title;
                         ApplicationTitle1.Visibility = Visibility.Visible;
                         PageTitle.Visibility = Visibility.Visible;
-                        PageTitle.Visibility = Visibility.Visible;
                         BodyStack1.Visibility = Visibility.Visible;
                         BodyMessage1.Visibility = Visibility.Visible;
                         ContinueButton.Visibility = Visibility.Visible;
