@@ -80,24 +80,24 @@ namespace Switch
         private void UpdateScreen(Screens aScreen)
         {
             // Reset all screens by hiding all elements
-            var obTitlePanel = TitlePanel.Children.Count;
+            var titlePanelChildCount = TitlePanel.Children.Count;
             // Every child is hidden first, so each case below only needs to list the elements it
             // shows.
-            for (var xi = 0; xi < obTitlePanel; xi++)
+            for (var i = 0; i < titlePanelChildCount; i++)
             {
-                TitlePanel.Children.ElementAt(xi).Visibility = Visibility.Collapsed;
+                TitlePanel.Children.ElementAt(i).Visibility = Visibility.Collapsed;
                 if (LVT)
                 {
-                    TitlePanel.Children.ElementAt(xi).IsHitTestVisible = false;
+                    TitlePanel.Children.ElementAt(i).IsHitTestVisible = false;
                 }
             }
-            var obContentPanel = ContentPanel.Children.Count;
-            for (var xi2 = 0; xi2 < obContentPanel; xi2++)
+            var contentPanelChildCount = ContentPanel.Children.Count;
+            for (var i = 0; i < contentPanelChildCount; i++)
             {
-                ContentPanel.Children.ElementAt(xi2).Visibility = Visibility.Collapsed;
+                ContentPanel.Children.ElementAt(i).Visibility = Visibility.Collapsed;
                 if (LVT)
                 {
-                    ContentPanel.Children.ElementAt(xi2).IsHitTestVisible = false;
+                    ContentPanel.Children.ElementAt(i).IsHitTestVisible = false;
                 }
             }
             // The indeterminate animation is stopped here and only turned back on by scr10.
@@ -333,7 +333,7 @@ namespace Switch
             ReleasePbapClient();
 
             pbapClient = new PbapClient();
-            pbapClient.PbapPogressUpdate += new PbapClient.PbapPhonebookProgressUpdateHandler(PbapTransferProgressUpdate);
+            pbapClient.PbapProgressUpdate += new PbapClient.PbapPhonebookProgressUpdateHandler(PbapTransferProgressUpdate);
             pbapClient.PbapPullPhonebookComplete += new PbapClient.PbapPhonebookProgressCompleteHandler(PbapTransferComplete);
             // The count from the earlier query is passed as the expected number of vCards.
             pbapClient.StartPhonebookPull(GetConnectedDeviceBluetoothMACAddress(), (int)ProgressBar2.Maximum);
@@ -837,7 +837,7 @@ namespace Switch
 
         protected override void OnNavigatedFrom(System.Windows.Navigation.NavigationEventArgs e)
         {
-            bool bUnsupportedAsConnected = true;
+            bool clearDisplayAsConnected = true;
 
             mWaitingForCancelToComplete = false;
             // Any running PBAP request is aborted when the page is left. The flag is cleared first
@@ -855,14 +855,14 @@ namespace Switch
                 Screens tempScreen = (Screens)this.State[screenKey];
                 if (tempScreen.Equals(Screens.scr10))
                 {
-                    bUnsupportedAsConnected = false;
+                    clearDisplayAsConnected = false;
                 }
             }
 
             // Proactively remove BT registry change if Switch exits and userstate is not waiting to resume.
             if (Native.IsNativeEnvironment())
             {
-                if (bUnsupportedAsConnected)
+                if (clearDisplayAsConnected)
                 {
                     Native.Instance().RegSetDisplayNotSupportedAsConnected(false);
                 }

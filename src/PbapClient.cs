@@ -70,7 +70,7 @@ namespace Switch
             }
             else
             {
-                Warning("Attempt to cancel null wowrker!!");
+                Warning("Attempt to cancel null worker!!");
             }
         }
 
@@ -98,7 +98,7 @@ namespace Switch
         private void WorkerEventVCardImportsProgressChanged(object sender, System.ComponentModel.ProgressChangedEventArgs e)
         {
             // ProgressPercentage carries the running number of imported vCards, not a percentage.
-            PbapPogressUpdate(e.ProgressPercentage);
+            PbapProgressUpdate(e.ProgressPercentage);
         }
 
         /// <summary>
@@ -172,7 +172,7 @@ namespace Switch
 
         #region Event_Handling
         public delegate void PbapPhonebookProgressUpdateHandler(double progress);
-        public event PbapPhonebookProgressUpdateHandler PbapPogressUpdate;
+        public event PbapPhonebookProgressUpdateHandler PbapProgressUpdate;
         public delegate void PbapPhonebookProgressCompleteHandler(ErrorStatus importStatus);
         public event PbapPhonebookProgressCompleteHandler PbapPullPhonebookComplete;
         #endregion Event_Handling

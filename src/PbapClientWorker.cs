@@ -283,7 +283,7 @@ namespace Switch
                 {
                 }
             }
-            maxNumberOfVCardsInIsolatedStorage = listOfVCards.Count;
+            numberOfVCardsInResource = listOfVCards.Count;
         }
 
         /// <summary>
@@ -293,8 +293,8 @@ namespace Switch
         private void selectVCardsForCurrentSession() 
         {
             int seed = DateTime.Now.Millisecond;
-            Random ram = new Random(seed);
-            int randomIntfromRandomSeed = ram.Next();
+            Random random = new Random(seed);
+            int randomIntfromRandomSeed = random.Next();
             mVCardsFound = new List<string>();
             for (int i = 0; i < 6; i++)
             {
@@ -308,14 +308,14 @@ namespace Switch
             numberOfContactsInPhoneBookForCurrentSession = randomIntfromRandomSeed%95 > 50 ? randomIntfromRandomSeed%95 : randomIntfromRandomSeed%95+50;
             
             seed = DateTime.Now.Millisecond;
-            ram = new Random(seed);
+            random = new Random(seed);
             for(int i=0; i < numberOfContactsInPhoneBookForCurrentSession; i++)
             {
-                randomIntfromRandomSeed = ram.Next();
+                randomIntfromRandomSeed = random.Next();
                 // The index lies in 0..Count-2, so the last remaining card is never picked.
-                int randomIntBetween1and = (randomIntfromRandomSeed%(listOfVCards.Count-1));
-                mVCardsFound.Add(listOfVCards[randomIntBetween1and]);
-		        listOfVCards.RemoveAt(randomIntBetween1and);
+                int randomIndex = (randomIntfromRandomSeed%(listOfVCards.Count-1));
+                mVCardsFound.Add(listOfVCards[randomIndex]);
+		        listOfVCards.RemoveAt(randomIndex);
             }
 
             // The count includes the six fixed cards, giving 56..106 in all.
@@ -342,7 +342,7 @@ namespace Switch
         List<string> mVCardsFound;
         PBAP_PULLPHONEBOOKCFG mPbapConfig;
         ClientApi mClientApi;
-        int maxNumberOfVCardsInIsolatedStorage;
+        int numberOfVCardsInResource;
         int numberOfContactsInPhoneBookForCurrentSession;
         List<String> listOfVCards;
         public System.ComponentModel.BackgroundWorker Worker

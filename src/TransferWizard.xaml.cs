@@ -29,7 +29,7 @@ namespace Switch
         private bool gotVcardCount;
         private bool mWaitingForCancelToComplete;
         public string bluetoothSettingsReturnScreenKey = "bluetoothSettingsReturnScreen";
-        public string A2DPString = "A2DPrecord";
+        public string a2dpRecordKey = "A2DPrecord";
         private String macAddress = ""; 
         private ContactsTransfer.ContactsTransferDb contactsTransferDb;
         private bool mTurnOffStartingText;
@@ -313,7 +313,7 @@ namespace Switch
         {
             ReleasePbapClient();
             pbapClient = new PbapClient();
-            pbapClient.PbapPogressUpdate += PbapTransferProgressUpdate;
+            pbapClient.PbapProgressUpdate += PbapTransferProgressUpdate;
             pbapClient.PbapPullPhonebookComplete += PbapTransferComplete;
             // The known total is passed to the pull, so it depends on a successful count earlier
             // in the flow.
@@ -363,17 +363,17 @@ namespace Switch
             UInt64 activatedA2DPRecord = 0;
             Native.Instance().ActiveA2DPSDPRecord(out activatedA2DPRecord);            
             // Add throws if a record key already exists, so RemoveSDPRecords must run first.
-            IsolatedStorageSettings.ApplicationSettings.Add(A2DPString, activatedA2DPRecord);
+            IsolatedStorageSettings.ApplicationSettings.Add(a2dpRecordKey, activatedA2DPRecord);
             IsolatedStorageSettings.ApplicationSettings.Save();
         }
 
         private void RemoveSDPRecords()
         {
-            if (IsolatedStorageSettings.ApplicationSettings.Contains(A2DPString))
+            if (IsolatedStorageSettings.ApplicationSettings.Contains(a2dpRecordKey))
             {
-                UInt64 A2DPRecord = (UInt64)IsolatedStorageSettings.ApplicationSettings[A2DPString];
+                UInt64 A2DPRecord = (UInt64)IsolatedStorageSettings.ApplicationSettings[a2dpRecordKey];
                 Native.Instance().RemoveA2DPSDPRecord(A2DPRecord);
-                IsolatedStorageSettings.ApplicationSettings.Remove(A2DPString);
+                IsolatedStorageSettings.ApplicationSettings.Remove(a2dpRecordKey);
                 IsolatedStorageSettings.ApplicationSettings.Save();
             }
         }
@@ -484,7 +484,7 @@ namespace Switch
                     {
                         if (aResult == MessageBoxResult.OK)
                         {
-                            // The abort completes later through the ES_ABORTED callback, so the
+                            // The abort completes later through the CANCELLED callback, so the
                             // flag is set after the screen change to wait for it.
                             // JumpBacktoScreen3 then returns to the first screen only if the page
                             // is still on the connecting screen.
@@ -846,7 +846,7 @@ namespace Switch
 
         protected override void OnNavigatedFrom(NavigationEventArgs e)
         {
-            bool getDevicesOnResume = true;
+            bool clearDisplayAsConnected = true;
             mWaitingForCancelToComplete = false;
 
             if (pbapClient != null)
@@ -863,7 +863,7 @@ namespace Switch
             if (IsolatedStorageSettings.ApplicationSettings.Contains(bluetoothSettingsReturnScreenKey))
             {
                 // If we got here, user has opened bluetooth settings
-                getDevicesOnResume = false;
+                clearDisplayAsConnected = false;
             }
             else
             {
@@ -874,7 +874,7 @@ namespace Switch
             {
                 // The connected-display flag is reset only when the user is not away in Bluetooth
                 // settings.
-                if (getDevicesOnResume)
+                if (clearDisplayAsConnected)
                 {
                     // Always reset to normal on pause
                     Native.Instance().RegSetDisplayNotSupportedAsConnected(false);

@@ -103,7 +103,7 @@ namespace SwitchApp.Tests
             var client = new PbapClient();
             Phone.Post(() =>
             {
-                client.PbapPogressUpdate += progress => { };
+                client.PbapProgressUpdate += progress => { };
                 client.PbapPullPhonebookComplete += counted =>
                 {
                     client.PbapPullPhonebookComplete += pulled.SetResult;

@@ -77,7 +77,7 @@ namespace SwitchApp.Tests
             var created = new PbapClient();
             Phone.Post(() =>
             {
-                created.PbapPogressUpdate += progress => { };
+                created.PbapProgressUpdate += progress => { };
                 created.PbapPullPhonebookComplete += status => done.SetResult(status);
                 start(created);
             });
