@@ -10,7 +10,7 @@ using Xunit;
 
 namespace SwitchApp.Tests
 {
-    /// <summary>The jobs, run on MainPage as the phone starts the app.</summary>
+    /// <summary>The transfer wizard, run on MainPage as the phone starts the app.</summary>
     public class MainPageTests : PhoneTest
     {
         /// <summary>Launches with that phone in reach, pairs it, waits for its count and starts the transfer.</summary>
@@ -23,7 +23,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J1_StartShowsTheManifestVersion_AndBackOnScr03LeavesTheApp()
+        public void StartShowsTheManifestVersion_AndBackOnScr03LeavesTheApp()
         {
             Launch(false);
             string screen = Phone.WaitFor("ApplicationVersion: 1.0.0.0");
@@ -34,7 +34,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J2_ContinueOpensTheBluetoothSettings_AndBackResumesAtThePairingCheck()
+        public void ContinueOpensTheBluetoothSettings_AndBackResumesAtThePairingCheck()
         {
             Launch(false, OldPhone("Nokia", Cards(1)));
             // The second tap comes before the settings open.
@@ -48,7 +48,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J3_NothingPairedIsTakenAsPairedAfterTheTimer_BluetoothOffGivesScr17_AndOkGoesToScr03()
+        public void NothingPairedIsTakenAsPairedAfterTheTimer_BluetoothOffGivesScr17_AndOkGoesToScr03()
         {
             Launch(false, OldPhone("Nokia", Cards(1)));
             Phone.Tap("ContinueButton");
@@ -68,7 +68,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J4_CountShowsOnScr11_NoneGivesScr21_AndAFailedCountScr16()
+        public void CountShowsOnScr11_NoneGivesScr21_AndAFailedCountScr16()
         {
             var empty = new OldPhone("Empty", "00:00:00:00:00:01") { VCards = new List<string>() };
             var carKit = new OldPhone("Car kit", "00:00:00:00:00:02") { OffersPbap = false };
@@ -88,7 +88,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J5_TransferImportsEachCard_AndDoneOpensThePeopleHub()
+        public void TransferImportsEachCard_AndDoneOpensThePeopleHub()
         {
             StartTransfer(OldPhone("Nokia", Card("Anna", "Berg", "+111"), Card("Ben", "Cole", "+222"), Card("Cleo", "Dahl", "+333")));
             string screen = Phone.WaitFor(Scr13);
@@ -105,7 +105,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J6_APhoneCopiedBefore_GivesScr15_AlsoAfterARestart()
+        public void APhoneCopiedBefore_GivesScr15_AlsoAfterARestart()
         {
             OldPhone nokia = OldPhone("Nokia", Cards(2));
             StartTransfer(nokia);
@@ -125,7 +125,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J7_AChallengingPhone_AsksForThePasscode_AndTheRightOneCountsAndTransfers()
+        public void AChallengingPhone_AsksForThePasscode_AndTheRightOneCountsAndTransfers()
         {
             OldPhone nokia = OldPhone("Nokia", Cards(3));
             nokia.Passcode = "1234";
@@ -151,7 +151,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J8_ANamelessCard_GivesScr19_AndTheTotalDropsByOne()
+        public void ANamelessCard_GivesScr19_AndTheTotalDropsByOne()
         {
             StartTransfer(OldPhone("Nokia", Card("Anna", "Berg"), Nameless, Card("Ben", "Cole")));
             Answer(L10n.text_switch_empty_vcard, MessageBoxResult.OK);
@@ -159,7 +159,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J9_MalformedCards_CountAsFailed_AndTheTransferFinishes()
+        public void MalformedCards_CountAsFailed_AndTheTransferFinishes()
         {
             string broken = "BEGIN:VCARD\r\nVERSION:2.1\r\nN;Broken\r\nEND:VCARD\r\n";
             StartTransfer(OldPhone("Nokia", Card("Anna", "Berg"), broken, Card("Ben", "Cole")));
@@ -168,7 +168,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J10_ALinkLostDuringThePull_GivesScr18_AndOkGoesToScr03()
+        public void ALinkLostDuringThePull_GivesScr18_AndOkGoesToScr03()
         {
             OldPhone nokia = OldPhone("Nokia", Cards(5));
             nokia.DropAfter = 2;
@@ -178,7 +178,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J11_StopOnScr12_AsksFirst_AndOkAbortsToScr03()
+        public void StopOnScr12_AsksFirst_AndOkAbortsToScr03()
         {
             OldPhone nokia = OldPhone("Nokia", Cards(30));
             nokia.MillisecondsPerVCard = 100;
@@ -194,7 +194,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J12_BackOnScr11GoesToScr03_AndClosingUnpairsAndClearsTheDisplayFlag()
+        public void BackOnScr11GoesToScr03_AndClosingUnpairsAndClearsTheDisplayFlag()
         {
             Launch(false, OldPhone("Nokia", Cards(2)));
             PairFromStart("Nokia");

@@ -30,7 +30,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public void J13_OnTheEmulator_SampleCardsAreCountedAndImported()
+        public void OnTheEmulator_SampleCardsAreCountedAndImported()
         {
             Launch(true);
             int total;
@@ -50,7 +50,7 @@ namespace SwitchApp.Tests
         }
 
         [Fact]
-        public async Task J14_SdpQueries_ReportThroughTheirEvents()
+        public async Task SdpQueries_ReportThroughTheirEvents()
         {
             OldPhone nokia = OldPhone("Nokia");
             nokia.OffersPbap = false;
